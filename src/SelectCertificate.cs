@@ -32,7 +32,8 @@ namespace XAdES
             {
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadOnly);
-                certificates = store.Certificates;
+                // A copy: Mono's Close empties the store's own collection.
+                certificates = new X509Certificate2Collection(store.Certificates);
                 store.Close();
             }
 

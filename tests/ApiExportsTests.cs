@@ -3,6 +3,7 @@ using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Security;
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -12,7 +13,9 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Windows.Forms;
 using Xunit;
+using Timer = System.Windows.Forms.Timer;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -103,6 +106,20 @@ public unsafe class ApiExportsTests
         Assert.Equal(1, IsAuthenticated());
         Assert.Equal(0, ApiExports.TerminateAuthSession());
         Assert.Equal(0, IsAuthenticated());
+    }
+
+    [Fact]
+    public void DiagnosticsTraceEachExchangeAndUnknownEnvironmentFails()
+    {
+        StringWriter trace = new StringWriter();
+        TextWriterTraceListener listener = new TextWriterTraceListener(trace);
+        Trace.Listeners.Add(listener);
+        Assert.Equal(0, ApiExports.SetDiagnostics(true));
+        Assert.Equal(0, ApiExports.KsefTokenAuth(In(Nip), In(Token)));
+        Trace.Listeners.Remove(listener);
+        Assert.Contains($"POST {apiUrl}/auth/challenge", trace.ToString());
+        Assert.Contains($"200 {apiUrl}/auth/token/redeem", trace.ToString());
+        Assert.Equal(1, ApiExports.SelectEnvironment(In("Nieznane"), In(Nip)));
     }
 
     [Fact]
@@ -248,5 +265,53 @@ public unsafe class ApiExportsTests
         verifier.Init(false, DotNetUtilities.FromX509Certificate(certificate).GetPublicKey());
         verifier.BlockUpdate(signed, 0, signed.Length);
         Assert.True(verifier.VerifySignature(Convert.FromBase64String(signature.PadRight(signature.Length + (4 - signature.Length % 4) % 4, '='))));
+    }
+
+    /// <summary>
+    /// XadesAuth with the example certificate and key in the current user's store: the dialog lists
+    /// it, it is chosen through the dialog's own controls, and the warning about its self-signed
+    /// chain is answered Yes. Then Cancel gives 6. The certificate goes into Mono's store with
+    /// certmgr, as the README says, before this process reads the store.
+    /// </summary>
+    [Fact]
+    public void CertificateChosenInDialog()
+    {
+        X509Certificate2 certificate = new X509Certificate2("cert.pem");
+        string cer = Path.Combine(Path.GetTempPath(), "example.cer");
+        File.Copy("cert.pem", cer, true);
+        foreach (string arguments in new[] { $"-add -c My {cer}", "-importKey -c -p example-password My example.pfx" })
+            Process.Start(new ProcessStartInfo("certmgr", arguments) { UseShellExecute = false, RedirectStandardOutput = true }).WaitForExit();
+        X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        try
+        {
+            string? answer = "Yes";
+            Timer timer = new Timer { Interval = 200 };
+            timer.Tick += (sender, e) =>
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+                {
+                    if (form is XAdES.SelectCertificate dialog)
+                    {
+                        ListView list = dialog.Controls.OfType<ListView>().Single();
+                        list.Items.Cast<ListViewItem>().Single(i => ((X509Certificate2)i.Tag).Thumbprint == certificate.Thumbprint).Selected = true;
+                        dialog.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == (answer == null ? "Anuluj" : "OK")).PerformClick();
+                    }
+                    else
+                        form.Controls.OfType<Button>().FirstOrDefault(b => b.Text == answer)?.PerformClick();
+                }
+            };
+            timer.Start();
+            Assert.Equal(0, ApiExports.XadesAuth(In(Nip)));
+            Assert.Equal(1, IsAuthenticated());
+            answer = null;
+            Assert.Equal(6, ApiExports.XadesAuth(In(Nip)));
+            timer.Stop();
+        }
+        finally
+        {
+            store.Remove(certificate);
+            store.Close();
+        }
     }
 }
