@@ -40,7 +40,7 @@ namespace XAdES
             Text = "Wybierz certyfikat";
             Width = 640;
             Height = 360;
-            StartPosition = FormStartPosition.CenterParent;
+            StartPosition = FormStartPosition.CenterScreen;
             listView.Columns.Add("Wystawiony dla", 240);
             listView.Columns.Add("Wystawiony przez", 240);
             listView.Columns.Add("Ważny do", 120);
