@@ -125,15 +125,15 @@ internal class ApiExports
 
 
     /// <summary>
-    /// Converts an amount to hundredths, rounding half up for positive values. For example, 12.345
-    /// becomes 1234.5 + 0.5 = 1235, which truncates to 1235. The int cast truncates toward zero,
-    /// and results beyond the int range are not guarded.
+    /// Converts an amount to hundredths, rounding halves away from zero. For example, 12.345
+    /// becomes 1234.5, which rounds to 1235, and -0.01 becomes -1. Results beyond the int range
+    /// are not guarded.
     /// </summary>
     internal static unsafe void ExportAmount(
         float value,
         int* valueDestination)
     {
-        *valueDestination = (int)(value * 100d + 0.5);
+        *valueDestination = (int)Math.Round(value * 100d, MidpointRounding.AwayFromZero);
     }
 
 
@@ -145,7 +145,7 @@ internal class ApiExports
         decimal value,
         int* valueDestination)
     {
-        *valueDestination = (int)((double)value * 100d + 0.5);
+        *valueDestination = (int)Math.Round((double)value * 100d, MidpointRounding.AwayFromZero);
     }
 
 
@@ -395,6 +395,9 @@ internal class ApiExports
                 parentForm.TopMost = true;
                 parentForm.TopLevel = true;
                 dialogResult = selectCertificate.ShowDialog(parentForm);
+                // The choice stays readable on the disposed dialog.
+                selectCertificate.Dispose();
+                parentForm.Dispose();
                 if (dialogResult == DialogResult.Cancel)
                     return 6;
                 // Both warnings can appear in turn for one certificate: first for an unverified

@@ -267,6 +267,16 @@ public unsafe class ApiExportsTests
         Assert.True(verifier.VerifySignature(Convert.FromBase64String(signature.PadRight(signature.Length + (4 - signature.Length % 4) % 4, '='))));
     }
 
+    [Fact]
+    public void AmountsRoundToTheNearestGroszOnBothSidesOfZero()
+    {
+        int grosze = 0;
+        ApiExports.ExportAmount(-0.01f, &grosze);
+        Assert.Equal(-1, grosze);
+        ApiExports.ExportAmount(-0.125m, &grosze);
+        Assert.Equal(-13, grosze);
+    }
+
     /// <summary>
     /// XadesAuth with the example certificate and key in the current user's store: the dialog lists
     /// it, it is chosen through the dialog's own controls, and the warning about its self-signed
