@@ -382,7 +382,6 @@ internal class ApiExports
 
         try
         {
-            selectedCertificate = null;
             // The dialog is shown again until the user confirms a certificate. Answering No to
             // either warning restarts the selection instead of failing the call.
             while (true)
@@ -771,7 +770,7 @@ internal class ApiExports
             systemCode1 = new string(systemCode);
             schemaVersion1 = new string(schemaVersion);
             openOnlineSessionResponse = ((IOnlineSession)Globals.api!).OpenOnlineSession(systemCode1, schemaVersion1);
-            if ((object?)openOnlineSessionResponse == null)
+            if (openOnlineSessionResponse == null)
                 return 3;
 
             ExportString(openOnlineSessionResponse.ReferenceNumber, sessionReferenceNumber, 64);
@@ -852,7 +851,7 @@ internal class ApiExports
             path1 = new string(path);
             @string = File.ReadAllText(path1);
             sendInvoiceResponse = ((IOnlineSession)Globals.api!).SendOnlineSessionInvoice(sessionReferenceNumber1, @string);
-            if ((object?)sendInvoiceResponse == null)
+            if (sendInvoiceResponse == null)
                 return 3;
 
             // The invoice reference number is needed later for GetSessionInvoice and GetUpo.
@@ -997,11 +996,10 @@ internal class ApiExports
         {
             sessionReferenceNumber1 = new string(sessionReferenceNumber);
             sessionStatusResponse = ((ISession)Globals.api!).GetSessionStatus(sessionReferenceNumber1);
-            if ((object?)sessionStatusResponse == null || (object?)sessionStatusResponse.Status == null)
+            if (sessionStatusResponse == null || sessionStatusResponse.Status == null)
                 return 3;
 
-            Int32 code = sessionStatusResponse.Status.Code;
-            *statusCode = code;
+            *statusCode = sessionStatusResponse.Status.Code;
             ExportString(sessionStatusResponse.Status.Description, statusDescription, 64);
 
             return 0;
@@ -1151,8 +1149,7 @@ internal class ApiExports
             if (index >= 0 && index < Globals.sessionInvoices!.Length)
             {
                 sessionInvoice1 = Globals.sessionInvoices[index];
-                Int32 ordinalNumber1 = sessionInvoice1.OrdinalNumber;
-                *ordinalNumber = ordinalNumber1;
+                *ordinalNumber = sessionInvoice1.OrdinalNumber;
                 ExportString(sessionInvoice1.KsefNumber, ksefNumber, 64);
                 ExportString(sessionInvoice1.ReferenceNumber, invoiceReferenceNumber, 64);
                 ExportString(sessionInvoice1.InvoiceNumber, invoiceNumber, 64);
@@ -1162,8 +1159,7 @@ internal class ApiExports
                 ExportString(sessionInvoice1.InvoicingDate, invoicingDate, 11);
                 // A null Status throws here and returns 1. The fields already exported above stay
                 // written.
-                Int32 code = sessionInvoice1.Status!.Code;
-                *statusCode = code;
+                *statusCode = sessionInvoice1.Status!.Code;
                 // The status description gets a much larger limit than the other fields, so the
                 // caller's prefilled buffer must be sized to match.
                 ExportString(sessionInvoice1.Status.Description, statusDescription, 2048);
@@ -1250,7 +1246,7 @@ internal class ApiExports
             sessionReferenceNumber1 = new string(sessionReferenceNumber);
             invoiceReferenceNumber1 = new string(invoiceReferenceNumber);
             sessionInvoice = ((ISession)Globals.api!).GetSessionInvoice(sessionReferenceNumber1, invoiceReferenceNumber1);
-            if ((object?)sessionInvoice == null)
+            if (sessionInvoice == null)
                 return 3;
 
             ExportString(sessionInvoice.KsefNumber, ksefNumber, 64);
@@ -1258,8 +1254,7 @@ internal class ApiExports
             ExportString(sessionInvoice.InvoiceNumber, invoiceNumber, 64);
             ExportString(sessionInvoice.InvoiceHash, invoiceHash, 128);
             ExportString(sessionInvoice.InvoicingDate, invoicingDate, 11);
-            Int32 code = sessionInvoice.Status!.Code;
-            *statusCode = code;
+            *statusCode = sessionInvoice.Status!.Code;
             ExportString(sessionInvoice.Status.Description, statusDescription, 2048);
 
             return 0;
@@ -2017,7 +2012,7 @@ internal class ApiExports
 
             // NotImplementedException gets a fixed Polish message instead of its own text. This
             // branch uses the unlimited overload.
-            if (Globals.lastException as NotImplementedException != null)
+            if (Globals.lastException is NotImplementedException)
                 ExportString("Operacja nie jest obsługiwana", message);
             else
                 ExportString(Globals.lastException.Message, message, 4096);
@@ -2069,10 +2064,10 @@ internal class ApiExports
 
         try
         {
-            if ((object?)Globals.lastKSeFException == null)
+            if (Globals.lastKSeFException == null)
                 return 3;
 
-            if ((object?)(exception = Globals.lastKSeFException.Exception) == null)
+            if ((exception = Globals.lastKSeFException.Exception) == null)
                 return 3;
 
             // A negative index falls through to 2, the same as an index past the end.
@@ -2086,8 +2081,7 @@ internal class ApiExports
                     ExportString(exception.ServiceName, serviceName, 256);
                     ExportString(exception.Timestamp, timeStamp, 256);
                 }
-                Int32 exceptionCode1 = exception.ExceptionDetailList[index].ExceptionCode;
-                *exceptionCode = exceptionCode1;
+                *exceptionCode = exception.ExceptionDetailList[index].ExceptionCode;
                 ExportString(exception.ExceptionDetailList[index].ExceptionDescription, exceptionDescription, 256);
 
                 return 0;
@@ -2116,8 +2110,7 @@ internal class ApiExports
                 return 3;
 
             HttpWebResponse httpWebResponse = (HttpWebResponse)Globals.lastWebException.Response!;
-            Int32 num = (Int32)httpWebResponse.StatusCode;
-            *statusCode = num;
+            *statusCode = (Int32)httpWebResponse.StatusCode;
 
             return 0;
         }
