@@ -1134,7 +1134,7 @@ internal class ApiExports
         Int32* statusCode,
         sbyte* statusDescription)
     {
-        SessionInvoice? sessionInvoice1 = null;
+        SessionInvoice? sessionInvoice = null;
         Exception? exception = null;
         WebException? webException = null;
         KSeFException? kSeFException = null;
@@ -1148,21 +1148,21 @@ internal class ApiExports
             // A negative index is rejected here along with indexes past the end.
             if (index >= 0 && index < Globals.sessionInvoices!.Length)
             {
-                sessionInvoice1 = Globals.sessionInvoices[index];
-                *ordinalNumber = sessionInvoice1.OrdinalNumber;
-                ExportString(sessionInvoice1.KsefNumber, ksefNumber, 64);
-                ExportString(sessionInvoice1.ReferenceNumber, invoiceReferenceNumber, 64);
-                ExportString(sessionInvoice1.InvoiceNumber, invoiceNumber, 64);
-                ExportString(sessionInvoice1.InvoiceHash, invoiceHash, 128);
+                sessionInvoice = Globals.sessionInvoices[index];
+                *ordinalNumber = sessionInvoice.OrdinalNumber;
+                ExportString(sessionInvoice.KsefNumber, ksefNumber, 64);
+                ExportString(sessionInvoice.ReferenceNumber, invoiceReferenceNumber, 64);
+                ExportString(sessionInvoice.InvoiceNumber, invoiceNumber, 64);
+                ExportString(sessionInvoice.InvoiceHash, invoiceHash, 128);
                 // A limit of 11 leaves room for 10 characters plus the terminator, enough for a
                 // yyyy-MM-dd date.
-                ExportString(sessionInvoice1.InvoicingDate, invoicingDate, 11);
+                ExportString(sessionInvoice.InvoicingDate, invoicingDate, 11);
                 // A null Status throws here and returns 1. The fields already exported above stay
                 // written.
-                *statusCode = sessionInvoice1.Status!.Code;
+                *statusCode = sessionInvoice.Status!.Code;
                 // The status description gets a much larger limit than the other fields, so the
                 // caller's prefilled buffer must be sized to match.
-                ExportString(sessionInvoice1.Status.Description, statusDescription, 2048);
+                ExportString(sessionInvoice.Status.Description, statusDescription, 2048);
 
                 return 0;
             }
@@ -1471,7 +1471,7 @@ internal class ApiExports
         sbyte* from,
         sbyte* to)
     {
-        InvoiceQueryFilters? invoiceQueryFilters1 = null;
+        InvoiceQueryFilters? invoiceQueryFilters = null;
         Exception? exception = null;
         WebException? webException = null;
         KSeFException? kSeFException = null;
@@ -1489,10 +1489,10 @@ internal class ApiExports
             from1 = new string(from);
             to1 = new string(to);
             subjectType1 = new string(subjectType);
-            invoiceQueryFilters1 = new InvoiceQueryFilters();
-            invoiceQueryFilters1.SubjectType = subjectType1;
-            invoiceQueryFilters1.DateRange = new DateRange(from1, to1, "Issue");
-            Globals.invoiceSummary = ((IInvoices)Globals.api!).QueryInvoicesMetadata(invoiceQueryFilters1);
+            invoiceQueryFilters = new InvoiceQueryFilters();
+            invoiceQueryFilters.SubjectType = subjectType1;
+            invoiceQueryFilters.DateRange = new DateRange(from1, to1, "Issue");
+            Globals.invoiceSummary = ((IInvoices)Globals.api!).QueryInvoicesMetadata(invoiceQueryFilters);
 
             return 0;
         }
@@ -1553,7 +1553,7 @@ internal class ApiExports
         sbyte* ksefNumber,
         sbyte* schemaVersion)
     {
-        InvoiceSummary? invoiceSummary1 = null;
+        InvoiceSummary? invoiceSummary = null;
         Exception? exception = null;
         WebException? webException = null;
         KSeFException? kSeFException = null;
@@ -1566,15 +1566,15 @@ internal class ApiExports
         {
             if (index >= 0 && index < Globals.invoiceSummary!.Length)
             {
-                invoiceSummary1 = Globals.invoiceSummary[index];
-                ExportString(invoiceSummary1.InvoiceHash, invoiceHash, 128);
-                ExportString(invoiceSummary1.InvoicingDate, invoicingDate, 11);
+                invoiceSummary = Globals.invoiceSummary[index];
+                ExportString(invoiceSummary.InvoiceHash, invoiceHash, 128);
+                ExportString(invoiceSummary.InvoicingDate, invoicingDate, 11);
                 // The KSeF number limit is 36 here, against 64 in the session readers, so it keeps
                 // at most 35 characters.
-                ExportString(invoiceSummary1.KsefNumber, ksefNumber, 36);
+                ExportString(invoiceSummary.KsefNumber, ksefNumber, 36);
                 // A null FormCode throws and returns 1 after the first three fields are already
                 // written.
-                ExportString(invoiceSummary1.FormCode!.SchemaVersion, schemaVersion, 12);
+                ExportString(invoiceSummary.FormCode!.SchemaVersion, schemaVersion, 12);
 
                 return 0;
             }
