@@ -20,7 +20,7 @@ using Timer = System.Windows.Forms.Timer;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// Each job through ApiExports, as the native host calls it, against stubs/KSeFServer started here
+/// Each entry point of ApiExports, called as the native host calls it, against stubs/KSeFServer started here
 /// on a free loopback port.
 /// </summary>
 public unsafe class ApiExportsTests
