@@ -166,7 +166,7 @@ public static class KSeFServer
             long timestampMs = TakeChallenge((string?)body["challenge"]);
             string[] token = Encoding.UTF8.GetString(Decrypt(Convert.FromBase64String((string)body["encryptedToken"]!))).Split('|');
             bool valid = ksefTokens.TryGetValue(nip, out string? expected) && token[0] == expected && token.Length == 2 && token[1] == timestampMs.ToString();
-            return StartAuth(context, nip, valid ? 200 : 450, valid ? null : "Uwierzytelnianie zakończone niepowodzeniem z powodu błędnego tokenu");
+            return StartAuth(context, nip, valid, 450, "Uwierzytelnianie zakończone niepowodzeniem z powodu błędnego tokenu");
         }
         if (Is(route, "POST /auth/xades-signature"))
         {
@@ -174,8 +174,7 @@ public static class KSeFServer
             document.LoadXml(Encoding.UTF8.GetString(content));
             string nip = CheckNip(document.SelectSingleNode("//*[local-name()='ContextIdentifier']/*[local-name()='Nip']")?.InnerText);
             TakeChallenge(document.SelectSingleNode("//*[local-name()='Challenge']")?.InnerText);
-            bool verified = VerifyXades(document);
-            return StartAuth(context, nip, verified ? 200 : 460, verified ? null : "Uwierzytelnianie zakończone niepowodzeniem z powodu nieprawidłowego podpisu");
+            return StartAuth(context, nip, VerifyXades(document), 460, "Uwierzytelnianie zakończone niepowodzeniem z powodu nieprawidłowego podpisu");
         }
         if (Is(route, "GET /auth/([^/]+)"))
         {
@@ -443,12 +442,12 @@ public static class KSeFServer
     }
 
     /// <summary>
-    /// Starts an authentication whose status is already known: 200, or a failure code with its
-    /// description.
+    /// Starts an authentication whose status is already known: 200 when valid, else the failure
+    /// code with its description.
     /// </summary>
-    private static int StartAuth(HttpListenerContext context, string nip, int code, string? failure)
+    private static int StartAuth(HttpListenerContext context, string nip, bool valid, int failureCode, string failure)
     {
-        Auth auth = new Auth { Token = NewToken(), Nip = nip, Code = code, Description = failure ?? "Uwierzytelnianie zakończone sukcesem" };
+        Auth auth = new Auth { Token = NewToken(), Nip = nip, Code = valid ? 200 : failureCode, Description = valid ? "Uwierzytelnianie zakończone sukcesem" : failure };
         string referenceNumber = ReferenceNumber("AU");
         auths[referenceNumber] = auth;
         return Reply(context, 202, new { referenceNumber, authenticationToken = new { token = auth.Token, validUntil = DateTime.UtcNow.AddHours(1).ToString("o") } });
