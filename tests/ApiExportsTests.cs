@@ -20,8 +20,8 @@ using Timer = System.Windows.Forms.Timer;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// Each entry point of ApiExports, called as the native host calls it, against stubs/KSeFServer started here
-/// on a free loopback port.
+/// Each entry point of ApiExports, called as the native host calls it, against stubs/KSeFServer
+/// started here on a free loopback port.
 /// </summary>
 public unsafe class ApiExportsTests
 {
